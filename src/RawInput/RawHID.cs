@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using pollingrateapplication;
 
 namespace RawInput
 {
-    public sealed class RawHID
+    public sealed class RawMouse
     {
         #region // Public Members
 
@@ -213,8 +214,19 @@ namespace RawInput
         /// </summary>
         public readonly Dictionary<string, IntPtr> _deviceList = new Dictionary<string, IntPtr>();
         private readonly object _padLock = new object();
+        /// <summary>
+        /// QueryPerformanceCounter stamps of the tested device's packets, in arrival order.
+        /// </summary>
+        public readonly Queue<long> Pktlist = new Queue<long>();
+        private long _lastclock = 0;
 
         private static InputData _rawBuffer;
+
+        public RawMouse(IntPtr hwnd, bool captureOnlyInForeground)
+        {
+            RegisterHidDev(hwnd, captureOnlyInForeground);
+        }
+
         // RawInput api
         public void RegisterHidDev(IntPtr hwnd, bool captureOnlyInForeground)
         {
@@ -299,14 +311,14 @@ namespace RawInput
                     // RegisterHidDev makes.
                     if (Common.devtype == 0)
                     {
-                        if (rid.dwType == DeviceType.MOUSE)
+                        if (rid.dwType == DeviceType.RimTypemouse)
                         {
                             _deviceList.Add(deviceName, rid.hDevice);
                         }
                     }
                     else
                     {
-                        if (rid.dwType == DeviceType.KEYBOARD)
+                        if (rid.dwType == DeviceType.RimTypekeyboard)
                         {
                             _deviceList.Add(deviceName, rid.hDevice);
                         }
@@ -382,7 +394,22 @@ namespace RawInput
 
         public void ProcessRawInput(IntPtr lparam, IntPtr hdevice, bool Testing)
         {
-
+            uint dwSize = (uint)Marshal.SizeOf(typeof(InputData));
+            Win32.GetRawInputData(lparam, DataCommand.RID_INPUT, out _rawBuffer, ref dwSize, (uint)Marshal.SizeOf(typeof(Rawinputheader)));
+            // Only packets of the device under test are stamped.
+            if (Testing && _rawBuffer.header.hDevice == hdevice)
+            {
+                long curclock;
+                QueryPerformanceCounter(out curclock);
+                if (Common.logfile && Common.logstream != null)
+                {
+                    // The first stamped packet has no previous one and logs a delta of 0.
+                    double delta = (_lastclock == 0) ? 0 : (double)(curclock - _lastclock) / Common.freq * 1000.0;
+                    Common.logstream.WriteLine(_rawBuffer.data.mouse.lLastX + "," + _rawBuffer.data.mouse.lLastY + "," + delta.ToString(CultureInfo.InvariantCulture));
+                }
+                _lastclock = curclock;
+                Pktlist.Enqueue(curclock);
+            }
         }
 
         // Get device product name

@@ -30,6 +30,11 @@ namespace RawInput
         DBT_DEVTYP_HANDLE = 0x00000006
     }
 
+    public static class Const
+    {
+        public const int WM_INPUT = 0x00FF;
+    }
+
     /// <summary>
     /// Passed as the command to GetRawInputData: header only, or header plus data.
     /// </summary>
@@ -108,6 +113,30 @@ namespace RawInput
         internal Rawhid hid;
     }
     /// <summary>
+    /// Mirrors RAWHID. Only the first data byte is in the struct; the rest follows it in the
+    /// same buffer.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct Rawhid
+    {
+        public uint dwSizHid;
+        public uint dwCount;
+        public byte bRawData;
+    }
+
+    /// <summary>
+    /// Mirrors RAWINPUTDEVICE, one usage to register with RegisterRawInputDevices.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct RawInputDevice
+    {
+        public HidUsagePage UsagePage;
+        public HidUsage Usage;
+        public RawInputDeviceFlags Flags;
+        public IntPtr Target;
+    }
+
+    /// <summary>
     /// Values match the RIDEV_ flags of RAWINPUTDEVICE.dwFlags.
     /// </summary>
     [Flags]
@@ -171,6 +200,18 @@ namespace RawInput
     }
 
     /// <summary>
+    /// Mirrors RAWINPUTHEADER. hDevice is the handle of the device that sent the packet.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Rawinputheader
+    {
+        public uint dwType;
+        public uint dwSize;
+        public IntPtr hDevice;
+        public IntPtr wParam;
+    }
+
+    /// <summary>
     /// One entry per device from GetRawInputDeviceList.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -178,6 +219,17 @@ namespace RawInput
     {
         public IntPtr hDevice;
         public uint dwType;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct Rawkeyboard
+    {
+        public ushort MakeCode;
+        public ushort Flags;
+        public ushort Reserved;
+        public ushort VKey;
+        public uint Message;
+        public uint ExtraInformation;
     }
 
     /// <summary>
@@ -216,5 +268,20 @@ namespace RawInput
         public int lLastY;
         [FieldOffset(20)]
         public uint ulExtraInformation;
+    }
+
+    internal static class Win32
+    {
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern bool RegisterRawInputDevices(RawInputDevice[] pRawInputDevices, uint uiNumDevices, uint cbSize);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern uint GetRawInputDeviceList(IntPtr pRawInputDeviceList, ref uint puiNumDevices, uint cbSize);
+
+        [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
+        public static extern uint GetRawInputDeviceInfo(IntPtr hDevice, RawInputDeviceInfo uiCommand, IntPtr pData, ref uint pcbSize);
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern uint GetRawInputData(IntPtr hRawInput, DataCommand uiCommand, out InputData pData, ref uint pcbSize, uint cbSizeHeader);
     }
 }
