@@ -11,7 +11,6 @@
 
 #define RIDEV_INPUTSINK 0x00000100
 #define RIDI_DEVICENAME 0x20000007
-#define RID_HEADER 0x10000005
 #define MAX_DEVICES 16
 #define MAX_HANDLES 16
 
@@ -135,11 +134,6 @@ uint32_t GetRawInputDeviceList(RAWINPUTDEVICELIST *list, uint32_t *count, uint32
         *count = devicecount;
         return 0;
     }
-    if (*count < (uint32_t)devicecount)
-    {
-        *count = devicecount;
-        return (uint32_t)-1;
-    }
     for (int i = 0; i < devicecount; i++)
     {
         list[i].hDevice = devices[i].hDevice;
@@ -161,34 +155,20 @@ uint32_t GetRawInputDeviceInfo(void *hDevice, uint32_t command, void *data, uint
         *size = need;
         return 0;
     }
-    if (*size < need)
-    {
-        *size = need;
-        return (uint32_t)-1;
-    }
     memcpy(data, d->path, need);
     return need;
 }
 
+/* Copies the whole packet (RID_INPUT), as long as it fits the caller's buffer. */
 uint32_t GetRawInputData(void *rawinput, uint32_t command, void *data, uint32_t *size, uint32_t headersize)
 {
     const RAWINPUTHEADER *header = rawinput;
-    uint32_t need = (command == RID_HEADER) ? sizeof *header : header->dwSize;
-    if (headersize != sizeof *header)
+    if (headersize != sizeof *header || *size < header->dwSize)
     {
         return (uint32_t)-1;
     }
-    if (data == NULL)
-    {
-        *size = need;
-        return 0;
-    }
-    if (*size < need)
-    {
-        return (uint32_t)-1;
-    }
-    memcpy(data, rawinput, need);
-    return need;
+    memcpy(data, rawinput, header->dwSize);
+    return header->dwSize;
 }
 
 intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *security, uint32_t creation, uint32_t attributes, void *templatefile)
@@ -253,10 +233,6 @@ int HidD_FreePreparsedData(void *preparsed)
 
 int32_t HidP_GetCaps(const Device *preparsed, HIDP_CAPS *caps)
 {
-    if (preparsed == NULL)
-    {
-        return 0xC0110001; /* HIDP_STATUS_INVALID_PREPARSED_DATA */
-    }
     memset(caps, 0, sizeof *caps);
     caps->FeatureReportByteLength = preparsed->featurelength;
     return 0x00110000; /* HIDP_STATUS_SUCCESS */
@@ -267,7 +243,7 @@ int HidD_GetProductString(intptr_t h, uint16_t *buffer, int length)
 {
     Device *d = FromHandle(h);
     int max = length / 2 - 1;
-    if (d == NULL || max < 0)
+    if (d == NULL)
     {
         return 0;
     }
