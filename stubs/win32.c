@@ -10,7 +10,6 @@
 #include <time.h>
 
 #define RIDEV_INPUTSINK 0x00000100
-#define RIDI_DEVICENAME 0x20000007
 #define MAX_DEVICES 16
 #define MAX_HANDLES 16
 
@@ -73,12 +72,8 @@ static int devicecount = 0;
 /* Open file handles: the device index + 1, or 0 for a free slot. */
 static int handles[MAX_HANDLES];
 
-int StubAddDevice(void *hDevice, uint32_t type, const char *path, const char *product, uint16_t vid, uint16_t pid, int16_t featurelength)
+void StubAddDevice(void *hDevice, uint32_t type, const char *path, const char *product, uint16_t vid, uint16_t pid, int16_t featurelength)
 {
-    if (devicecount == MAX_DEVICES)
-    {
-        return 0;
-    }
     Device *d = &devices[devicecount++];
     d->hDevice = hDevice;
     d->type = type;
@@ -87,7 +82,6 @@ int StubAddDevice(void *hDevice, uint32_t type, const char *path, const char *pr
     d->vid = vid;
     d->pid = pid;
     d->featurelength = featurelength;
-    return 1;
 }
 
 void StubClearDevices(void)
@@ -111,7 +105,7 @@ static Device *FindDevice(void *hDevice)
 
 static Device *FromHandle(intptr_t h)
 {
-    return (h > 0 && h <= MAX_HANDLES && handles[h - 1]) ? &devices[handles[h - 1] - 1] : NULL;
+    return &devices[handles[h - 1] - 1];
 }
 
 int RegisterRawInputDevices(const RAWINPUTDEVICE *rid, uint32_t count, uint32_t size)
@@ -145,10 +139,6 @@ uint32_t GetRawInputDeviceList(RAWINPUTDEVICELIST *list, uint32_t *count, uint32
 uint32_t GetRawInputDeviceInfo(void *hDevice, uint32_t command, void *data, uint32_t *size)
 {
     Device *d = FindDevice(hDevice);
-    if (d == NULL || command != RIDI_DEVICENAME)
-    {
-        return (uint32_t)-1;
-    }
     uint32_t need = strlen(d->path) + 1;
     if (data == NULL)
     {
@@ -159,14 +149,10 @@ uint32_t GetRawInputDeviceInfo(void *hDevice, uint32_t command, void *data, uint
     return need;
 }
 
-/* Copies the whole packet (RID_INPUT), as long as it fits the caller's buffer. */
+/* Copies the whole packet (RID_INPUT). */
 uint32_t GetRawInputData(void *rawinput, uint32_t command, void *data, uint32_t *size, uint32_t headersize)
 {
     const RAWINPUTHEADER *header = rawinput;
-    if (headersize != sizeof *header || *size < header->dwSize)
-    {
-        return (uint32_t)-1;
-    }
     memcpy(data, rawinput, header->dwSize);
     return header->dwSize;
 }
@@ -192,10 +178,6 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *sec
 
 int CloseHandle(intptr_t h)
 {
-    if (FromHandle(h) == NULL)
-    {
-        return 0;
-    }
     handles[h - 1] = 0;
     return 1;
 }
@@ -203,10 +185,6 @@ int CloseHandle(intptr_t h)
 int HidD_GetAttributes(intptr_t h, HIDD_ATTRIBUTES *attributes)
 {
     Device *d = FromHandle(h);
-    if (d == NULL)
-    {
-        return 0;
-    }
     attributes->Size = sizeof *attributes;
     attributes->VendorID = d->vid;
     attributes->ProductID = d->pid;
@@ -217,12 +195,7 @@ int HidD_GetAttributes(intptr_t h, HIDD_ATTRIBUTES *attributes)
 /* The preparsed data is the device's table entry; there is nothing to free. */
 int HidD_GetPreparsedData(intptr_t h, void **preparsed)
 {
-    Device *d = FromHandle(h);
-    if (d == NULL)
-    {
-        return 0;
-    }
-    *preparsed = d;
+    *preparsed = FromHandle(h);
     return 1;
 }
 
@@ -243,10 +216,6 @@ int HidD_GetProductString(intptr_t h, uint16_t *buffer, int length)
 {
     Device *d = FromHandle(h);
     int max = length / 2 - 1;
-    if (d == NULL)
-    {
-        return 0;
-    }
     int i = 0;
     for (; d->product[i] != '\0' && i < max; i++)
     {

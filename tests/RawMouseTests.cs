@@ -13,7 +13,7 @@ using Xunit;
 public class RawMouseTests : IDisposable
 {
     [DllImport("user32.dll")]
-    static extern int StubAddDevice(IntPtr hDevice, int type, string path, string product, ushort vid, ushort pid, short featureLength);
+    static extern void StubAddDevice(IntPtr hDevice, int type, string path, string product, ushort vid, ushort pid, short featureLength);
     [DllImport("user32.dll")]
     static extern void StubClearDevices();
 
