@@ -297,9 +297,9 @@ namespace pollingrateapplication
             {
                 // Stops the sampling loop before the modal menu. Afterwards the branding is
                 // rebuilt from Common and the history is cleared.
-                Testing = false; ;
-                MenuSetting hw1 = new MenuSetting(mouse);
-                hw1.ShowDialog();
+                Testing = false;
+                MenuSetting menu = new MenuSetting(mouse);
+                menu.ShowDialog();
                 labeltitle.Content = mouse.GetDevProductName(Common.testdevpath);
                 if (Common.isIxtelinDev)
                 {
