@@ -61,7 +61,7 @@ namespace RawInput
         [DllImport("hid.dll", SetLastError = true)]
         private static extern Int32 HidD_GetPreparsedData(Int32 hObject, ref Int32 pPHIDP_PREPARSED_DATA);
 
-        [DllImport("HID.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("HID.dll", CharSet = CharSet.Auto)]
         public static extern void HidD_GetPreparsedData(IntPtr HidDeviceObject, ref IntPtr PreparsedData);
 
         [DllImport("HID.dll", CharSet = CharSet.Auto)]

@@ -78,10 +78,9 @@ namespace pollingrateapplication
 
             labeltitle.Content = mouse.GetDevProductName(mouse._deviceList.ElementAt(0).Key);
             String devpath = mouse._deviceList.ElementAt(0).Key.ToUpper();
-            int npos = devpath.IndexOf("PID");
             Common.testdevpath = devpath;
 
-            npos = devpath.IndexOf("VID");
+            int npos = devpath.IndexOf("VID");
             // Skips "VID" plus one separator character and takes the next four characters of the
             // upper-cased path.
             if (devpath.Substring(npos+4, 4) == "1532")
@@ -254,7 +253,7 @@ namespace pollingrateapplication
             polyline.StrokeThickness = 2;
             if (Common.isIxtelinDev)
             {
-                polyline.Stroke = System.Windows.Media.Brushes.Lime;
+                polyline.Stroke = Brushes.Lime;
             }
             else
             {
@@ -484,8 +483,7 @@ namespace pollingrateapplication
 
         public static Point GetSystemDpi()
         {
-            Point dpi;
-            dpi = new Point();
+            Point dpi = new Point();
             // A DC for the whole screen. It must be released with the same null window handle.
             IntPtr hdc = GetDC(IntPtr.Zero);
             dpi.X = GetDeviceCaps(hdc, LOGPIXELSX);
