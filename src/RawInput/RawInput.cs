@@ -119,7 +119,7 @@ namespace RawInput
     [StructLayout(LayoutKind.Sequential)]
     internal struct Rawhid
     {
-        public uint dwSizHid;
+        public uint dwSizeHid;
         public uint dwCount;
         public byte bRawData;
     }
